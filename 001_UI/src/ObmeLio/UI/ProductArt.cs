@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+
+namespace ObmeLio.UI;
+
+/// <summary>Turns decorative image bytes into display textures. Art is pure decoration: on any failure
+/// (bad bytes, no network, decode error) the caller keeps its placeholder and everything keeps working.</summary>
+public static class ProductArt
+{
+    /// <summary>Shared height of every cover strip (hero, featured, details), so sections line up.</summary>
+    public const float CoverHeight = 190;
+    public const int TitleIcon = 34;
+    public const int ListIcon = 22;
+
+    public static readonly Color Shade = new(0.05f, 0.05f, 0.05f, 0.7f);
+
+    /// <summary>Caches the generated gradients, one per product id.</summary>
+    private static readonly Dictionary<string, ImageTexture> Gradients = new();
+
+    private static ImageTexture? _hazardTape;
+
+    /// <summary>Reads a downloaded image into a Godot <see cref="Image"/>, sniffing the format from the
+    /// bytes rather than the URL (Patreon's CDN URLs carry no useful extension). Returns null on failure.</summary>
+    public static Image? Decode(byte[] bytes)
+    {
+        // Too short to hold any image header; this also keeps the first-byte checks below in
+        // range.
+        if (bytes is null || bytes.Length <= 4) return null;
+
+        var image = new Image();
+        // PNG data starts with 0x89 and JPEG with 0xFF. Anything else is tried as WebP, and a
+        // failed load returns null.
+        var error = bytes[0] == 0x89 ? image.LoadPngFromBuffer(bytes) // PNG
+                  : bytes[0] == 0xFF ? image.LoadJpgFromBuffer(bytes) // JPEG
+                  : image.LoadWebpFromBuffer(bytes);                  // (mis)labelled; webp is the likeliest remainder
+        return error == Error.Ok ? image : null;
+    }
+
+    /// <summary>A heavily blurred, darkened copy of the art, the backdrop "washed" in open on a product page.
+    /// Downscaled first, then box-blurred three passes (a fair approximation of a Gaussian) so it stays cheap.</summary>
+    public static ImageTexture Blurred(Image source)
+    {
+        // Works on a copy so the caller's image is not resized or converted.
+        var image = (Image)source.Duplicate(false);
+        var width = Math.Min(960, image.GetWidth());
+        // Keeps the aspect ratio with at least one row, so 1920x1080 becomes 960x540. Narrower art
+        // keeps its size.
+        var height = Math.Max(1, (int)Math.Round(image.GetHeight() * (double)width / image.GetWidth()));
+        if (width != image.GetWidth()) image.Resize(width, height, Image.Interpolation.Lanczos);
+        // BoxBlur's indexing and CreateFromData below both assume three bytes per pixel. Any alpha
+        // is dropped.
+        image.Convert(Image.Format.Rgb8);
+
+        var data = image.GetData();
+        var scratch = new byte[data.Length];
+        for (var pass = 0; pass < 3; pass++)
+        {
+            // Horizontal goes into scratch and vertical comes back, so each pass ends with the
+            // result in data. Radius 2 gives a five-pixel window.
+            BoxBlur(data, scratch, width, height, 2, true);
+            BoxBlur(scratch, data, width, height, 2, false);
+        }
+
+        // The fade to the bottom is applied by the TextureRect holding this, not baked in, so the dissolve
+        // stays smooth however the image is scaled (a baked ramp read as visible bands).
+        return ImageTexture.CreateFromImage(Image.CreateFromData(width, height, false, Image.Format.Rgb8, data));
+    }
+
+    /// <summary>One separable box-blur pass, with edge pixels repeated rather than wrapping.</summary>
+    private static void BoxBlur(byte[] from, byte[] to, int width, int height, int radius, bool horizontal)
+    {
+        var lines = horizontal ? height : width;
+        var length = horizontal ? width : height;
+        var window = radius * 2 + 1;
+
+        for (var line = 0; line < lines; line++)
+            for (var channel = 0; channel < 3; channel++)
+            {
+                int Index(int i)
+                {
+                    i = Math.Clamp(i, 0, length - 1);
+                    return ((horizontal ? line * width + i : i * width + line) * 3) + channel;
+                }
+
+                var sum = 0;
+                for (var i = -radius; i <= radius; i++) sum += from[Index(i)];
+                // Slides the window by adding the pixel that enters and dropping the one that
+                // leaves. Integer division rounds each average down.
+                for (var i = 0; i < length; i++)
+                {
+                    to[Index(i)] = (byte)(sum / window);
+                    sum += from[Index(i + radius + 1)] - from[Index(i - radius)];
+                }
+            }
+    }
+
+    /// <summary>A deterministic two-tone gradient for a product ID: bilinear between four random corner colours
+    /// in a dark muted range, so every game gets its own distinct hero backdrop (cached by id). Generated by
+    /// hand rather than with GradientTexture2D, whose colour interpolation draws hard-edged bands under nearest
+    /// filtering, focus-scaling and screenshot capture.</summary>
+    public static ImageTexture Gradient(string id)
+    {
+        if (Gradients.TryGetValue(id, out var cached)) return cached;
+
+        // string.GetHashCode varies between runs, so this hash is used instead and gives an id the
+        // same colours every time. Overflow wraps.
+        var random = new Random(id.Aggregate(17, (hash, c) => hash * 31 + c));
+        // Any hue, saturation 0.35 to 0.6, value 0.11 to 0.2. Reordering the four calls changes
+        // every product's colours.
+        Color Corner() => Color.FromHsv((float)random.NextDouble(), 0.35f + (0.25f * (float)random.NextDouble()),
+                                        0.11f + (0.09f * (float)random.NextDouble()));
+        var topStart = Corner();
+        var topEnd = Corner();
+        var bottomStart = Corner();
+        var bottomEnd = Corner();
+
+        var image = Image.CreateEmpty(48, 32, false, Image.Format.Rgb8);
+        for (var y = 0; y < 32; y++)
+            for (var x = 0; x < 48; x++)
+            {
+                var tx = x / 47f;
+                var ty = y / 31f;
+                // Smoothstep easing, so 0.25 maps to about 0.156 and 0.5 stays 0.5.
+                tx = tx * tx * (3 - (2 * tx));
+                ty = ty * ty * (3 - (2 * ty));
+                image.SetPixel(x, y, topStart.Lerp(topEnd, tx).Lerp(bottomStart.Lerp(bottomEnd, tx), ty));
+            }
+
+        return Gradients[id] = ImageTexture.CreateFromImage(image);
+    }
+
+    /// <summary>A seamless diagonal hazard tape (dark and light diagonal stripes), generated
+    /// by hand: a stepped gradient along x+y that wraps with period 48. Under nearest filtering a GradientTexture2D
+    /// showed uneven pixel bands, so the image is built directly and drawn with the nearest filter.</summary>
+    public static ImageTexture HazardTape()
+    {
+        if (_hazardTape is not null) return _hazardTape;
+
+        const int period = 48;
+        // 96 is two whole periods of (x+y) mod 48 in both directions, so the texture tiles without
+        // a seam.
+        var image = Image.CreateEmpty(period * 2, period * 2, false, Image.Format.Rgb8);
+        var black = new Color("161616");
+        var white = new Color("d8d8d8");
+        for (var y = 0; y < period * 2; y++)
+            for (var x = 0; x < period * 2; x++)
+            {
+                var t = ((x + y) % period + 0.5f) / period; // 0..1, wrapping along the diagonal
+                // Pixel distance to the nearest stripe edge at t = 0, 0.5 or 1. Dividing by √2
+                // turns the x+y step into a perpendicular one. An edge pixel at t≈0.01 gives 0.35
+                // and so band 0.85, while farther pixels go solid.
+                var distance = Math.Min(Math.Abs(t - 0.5f), Math.Min(t, 1 - t)) * period / 1.4142f;
+                var band = Math.Clamp(distance + 0.5f, 0.5f, 1f); // hard edges, same narrow zigzag both directions
+                // The first half of each period is light and the second dark.
+                var mix = t < 0.5f ? band : 1 - band;
+                image.SetPixel(x, y, black.Lerp(white, mix));
+            }
+
+        return _hazardTape = ImageTexture.CreateFromImage(image);
+    }
+}

@@ -336,11 +336,11 @@ public sealed partial class CalrotroAccessService : IAccessService
     return null;
   }
 
-  public async Task<IReadOnlyList<AccessTerms>> GetTermsAsync(string? product, CancellationToken cancel)
+  public async Task<IReadOnlyList<AccessTerms>?> GetTermsAsync(string? product, CancellationToken cancel)
   {
     // The product is checked against ProductId before it goes into the query string. Its
-    // characters need no escaping, and an invalid one returns an empty list.
-    if (!SignedIn || product is not null && !ProductId().IsMatch(product)) return [];
+    // characters need no escaping, and an invalid one returns null.
+    if (!SignedIn || product is not null && !ProductId().IsMatch(product)) return null;
     try
     {
       using var request = new HttpRequestMessage(
@@ -351,9 +351,9 @@ public sealed partial class CalrotroAccessService : IAccessService
       if (response.StatusCode == HttpStatusCode.Unauthorized)
       {
         ClearSession();
-        return [];
+        return null;
       }
-      if (!response.IsSuccessStatusCode) return [];
+      if (!response.IsSuccessStatusCode) return null;
       using var json = JsonDocument.Parse(await ReadLimited(response, MaxJson, cancel));
       var items = new List<AccessTerms>();
       foreach (var item in json.RootElement.GetProperty("terms").EnumerateArray())
@@ -363,22 +363,22 @@ public sealed partial class CalrotroAccessService : IAccessService
         var version = item.GetProperty("version").GetString();
         var hash = item.GetProperty("sha256").GetString();
         var body = item.GetProperty("body").GetString();
-        // One bad item empties the whole list rather than showing partial terms. Its body must
-        // hash to the sha256 it came with. A 17th item also returns empty, so at most 16 are ever
-        // returned.
+        // One bad item makes the whole answer unreadable (null) rather than showing partial terms.
+        // Its body must hash to the sha256 it came with. A 17th item also returns null, so at most
+        // 16 are ever returned.
         if (id is not { Length: > 0 and <= 64 } || scope is not { Length: > 0 and <= 64 }
           || version is not { Length: > 0 and <= 64 }
           || hash is null || !Hex64().IsMatch(hash)
           || body is not { Length: > 0 and <= 100_000 }
           || TextHash(body) != hash
-          || items.Count == 16) return [];
+          || items.Count == 16) return null;
         items.Add(new AccessTerms(id, scope, version, body));
       }
       return items;
     }
     catch (Exception error) when (error is HttpRequestException or JsonException or InvalidDataException
-      or KeyNotFoundException or InvalidOperationException) { return []; }
-    catch (TaskCanceledException) when (!cancel.IsCancellationRequested) { return []; }
+      or KeyNotFoundException or InvalidOperationException) { return null; }
+    catch (TaskCanceledException) when (!cancel.IsCancellationRequested) { return null; }
   }
 
   public async Task<string> AcceptTermsAsync(AccessTerms terms, CancellationToken cancel)
@@ -538,6 +538,48 @@ public sealed partial class CalrotroAccessService : IAccessService
       }).Where(o => o.ReleaseId.Length is > 0 and <= 64 && o.Series.Length is > 0 and <= 48).ToArray()
       : [];
   }
+
+  /// <summary>Reads the catalogue. Signed out, every product needs a sign-in and no account is
+  /// read. A body that cannot be read throws InvalidDataException.</summary>
+  private CatalogSnapshot Parse(byte[] body, bool signedIn, CatalogSource source)
+  {
+    try
+    {
+      using var json = JsonDocument.Parse(body);
+      var root = json.RootElement;
+      var account = signedIn && root.TryGetProperty("account", out var holder) && holder.ValueKind == JsonValueKind.Object
+        ? new CatalogAccount(Optional(holder, "role"), Optional(holder, "tier")) : null;
+      var products = root.GetProperty("products").EnumerateArray().Take(MaxProducts)
+        .Where(item => Optional(item, "id") is { } id && ProductId().IsMatch(id))
+        .Select(item => new Product(
+          Optional(item, "id")!,
+          Text(item, "name", 80),
+          Text(item, "summary", 400),
+          Text(item, "description", 4_000),
+          Media(item, "icon"),
+          Media(item, "cover"),
+          Media(item, "background"),
+          // An access the launcher does not know is Unavailable.
+          !signedIn ? ProductAccess.SignInRequired
+            : Enum.TryParse<ProductAccess>(Optional(item, "access")?.Replace("_", ""), true, out var access)
+              && Enum.IsDefined(access) ? access : ProductAccess.Unavailable,
+          Optional(item, "required_tier") is { Length: > 0 and <= 60 } tier ? tier : null,
+          ReleaseOffers(item, "releases", 64),
+          item.TryGetProperty("versions", out var versions) && versions.ValueKind == JsonValueKind.Array
+            ? ReleaseOffers(item, "versions", 64) : null,
+          Optional(item, "install_folder") is { Length: > 0 and <= 80 } folder ? folder : null))
+        .DistinctBy(product => product.Id)
+        .ToList();
+      return new CatalogSnapshot(source, account, products);
+    }
+    catch (Exception error) when (error is JsonException or KeyNotFoundException or InvalidOperationException)
+    {
+      throw new InvalidDataException("The catalogue could not be read.", error);
+    }
+  }
+
+  private static string? Media(JsonElement item, string name) =>
+    Optional(item, name) is { } sha256 && Hex64().IsMatch(sha256) ? sha256 : null;
 
   private static string? Optional(JsonElement item, string name) =>
     item.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;

@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace ObmeLio.Core;
 
 /// <summary>A sign-in failure that carries a code.</summary>
-public sealed class SignInException(string code, string message) : Exception(message)
+public sealed class SignInException(string code, string message = "Sign-in failed.") : Exception(message)
 {
     public string Code { get; } = code;
 }
@@ -19,7 +19,7 @@ public sealed class ServiceUnavailableException()
 /// Release-access failure; like SignInException, it carries a code apart from the message for
 /// callers to match.
 /// </summary>
-public sealed class ReleaseAccessException(string code, string message) : Exception(message)
+public sealed class ReleaseAccessException(string code, string message = "Release access was refused.") : Exception(message)
 {
     public string Code { get; } = code;
 }

@@ -14,8 +14,37 @@ public enum ProductAccess
     Locked,
     RecheckRequired,
     Unavailable,
-    TermsRequired
+    TermsRequired,
+    // Membership could not be checked.
+    Unverified
 }
+
+public sealed record ServiceStatus(bool Configured, bool SignedIn, string Message);
+
+public sealed record CatalogAccount(string? Role, string? Tier);
+
+public sealed record CatalogSnapshot(CatalogSource Source, CatalogAccount? Account, IReadOnlyList<Product> Products);
+
+/// <summary>
+/// Icon, Cover and Background are media SHA-256s. Versions is null when the catalogue sends none.
+/// </summary>
+public sealed record Product(
+    string Id,
+    string Name,
+    string Summary,
+    string Description,
+    string? Icon,
+    string? Cover,
+    string? Background,
+    ProductAccess Access,
+    string? RequiredTier,
+    IReadOnlyList<ReleaseOffer> Releases,
+    IReadOnlyList<ReleaseOffer>? Versions,
+    string? InstallFolder);
+
+public sealed record RedeemResult(bool Accepted, string Outcome);
+
+public sealed record AccessTerms(string Id, string Scope, string Version, string Body);
 
 public enum ReleaseState
 {

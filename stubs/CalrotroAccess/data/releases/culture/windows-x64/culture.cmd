@@ -1,0 +1,3 @@
+@echo off
+rem Part of the stand-in for the access service the launcher talks to: launch script of "culture".
+echo launched> "%~dp0launched.txt"

@@ -1,0 +1,3 @@
+#!/bin/sh
+# Part of the stand-in for the access service the launcher talks to: launch script of "sample-pack".
+echo sample-pack launched > "$(dirname "$0")/launched.txt"

@@ -77,7 +77,8 @@ public static class LauncherUpdater
     }
 
     /// <summary>Copies the staged root's files over the install root, keeping relative paths and
-    /// executable bits. Each file is written beside its target and then moved over it.</summary>
+    /// executable bits (File.Copy keeps the mode). Each file is written beside its target and then moved
+    /// over it.</summary>
     public static void Apply(string source, string target)
     {
         foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
@@ -85,7 +86,6 @@ public static class LauncherUpdater
             var destination = Path.Combine(target, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             File.Copy(file, destination + ".new", overwrite: true);
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(destination + ".new", File.GetUnixFileMode(file));
             File.Move(destination + ".new", destination, overwrite: true);
         }
     }

@@ -96,7 +96,7 @@ public partial class Main : Control
         }
         if (generation != _catalogGeneration) return;
         _catalog = snapshot;
-        SyncMembership(snapshot.Source == CatalogSource.Live);
+        SyncMembership(snapshot.Source == CatalogSource.Online, TimeSpan.FromHours(1));
         // The role shows only while signed in. The tier shows either way.
         _tierBadge.Show(_service.Status.SignedIn ? snapshot.Account?.Role : null, snapshot.Account?.Tier);
         _joinBadge.Visible = !_service.Status.SignedIn;
@@ -108,7 +108,7 @@ public partial class Main : Control
         foreach (var product in snapshot.Products)
         {
             var row = new Button { Text = product.Name, Alignment = HorizontalAlignment.Left, ToggleMode = true };
-            if (product.Access != ProductAccess.Active) row.AddThemeColorOverride("font_color", LauncherTheme.Muted);
+            if (product.Access != ProductAccess.Available) row.AddThemeColorOverride("font_color", LauncherTheme.Muted);
             row.Pressed += () => Select(product);
             _products.AddChild(row);
             _rows.Add(product.Id, row);
@@ -119,8 +119,8 @@ public partial class Main : Control
         }
         Status = snapshot.Source switch
         {
-            CatalogSource.Cache => "Offline",
-            CatalogSource.Unavailable => "Not connected",
+            CatalogSource.Cached => "Offline",
+            CatalogSource.Bootstrap => "Not connected",
             _ => _localTest ? "Local test service" : ""
         };
         UpdateSignInButton();
@@ -131,7 +131,7 @@ public partial class Main : Control
         if (selected != null) Select(selected);
         if (_service.Status.SignedIn)
         {
-            var plan = snapshot.Products.FirstOrDefault(p => p.Access == ProductAccess.SubscribeEntry);
+            var plan = snapshot.Products.FirstOrDefault(p => p.Access == ProductAccess.TermsRequired);
             if (plan != null) OfferAgreement(plan.Id, false);
         }
     }
@@ -151,11 +151,11 @@ public partial class Main : Control
         // Holders collapse to nothing: the badge already says they have it, so 'Active for your account' is noise.
         _availability.Text = AccessText(product);
         // Downloads that can't be yours aren't errors, but the badge alone leaves the buyer to guess until Download says so.
-        bool restricted = product.RequiredTier != null && product.Access is ProductAccess.SignedOut or ProductAccess.Unavailable;
+        bool restricted = product.RequiredTier != null && product.Access is ProductAccess.SignInRequired or ProductAccess.Unavailable;
         // Hidden for Active products. Also hidden for restricted Unavailable ones, where the
         // requirement line below says it instead.
-        _availability.Visible = _availabilityRule.Visible = product.Access != ProductAccess.Active && !(restricted && product.Access == ProductAccess.Unavailable);
-        if (product.Access == ProductAccess.SignedOut && product.RequiredTier != null)
+        _availability.Visible = _availabilityRule.Visible = product.Access != ProductAccess.Available && !(restricted && product.Access == ProductAccess.Unavailable);
+        if (product.Access == ProductAccess.SignInRequired && product.RequiredTier != null)
             _availability.Text = "Sign in to check access";
         if (restricted)
             _requirement.ShowRequirement(product.RequiredTier);
@@ -205,7 +205,7 @@ public partial class Main : Control
 
     void LabelOffers()
     {
-        bool visible = _current?.Access == ProductAccess.Active && _visibleOffers.Length > 0;
+        bool visible = _current?.Access == ProductAccess.Available && _visibleOffers.Length > 0;
         _offers.Visible = visible;
         // No picking a version mid-download or mid-move: the install folder and the downloaded bytes would follow the pick.
         _offers.Disabled = _installCancel != null || _moveCancel != null;
@@ -261,14 +261,14 @@ public partial class Main : Control
         }
         var offer = SelectedOffer;
         var installed = offer == null || _current == null ? null : InstalledFor(_current.Id, offer);
-        if (_current?.Access == ProductAccess.SubscribeEntry)
+        if (_current?.Access == ProductAccess.TermsRequired)
         {
             _download.Text = "Review Agreement";
             _download.Disabled = false;
             _download.TooltipText = "Read and accept the Calrotro Access Agreement to download and play.";
             return;
         }
-        bool active = _current?.Access == ProductAccess.Active;
+        bool active = _current?.Access == ProductAccess.Available;
         if (!active || offer == null || _installer == null)
         {
             _download.Text = "Install";
@@ -355,7 +355,7 @@ public partial class Main : Control
     {
         var selected = SelectedOffer;
         _locationRow.Visible = _space.Visible = false;
-        if (_installer == null || _current == null || _current.Access != ProductAccess.Active || selected == null)
+        if (_installer == null || _current == null || _current.Access != ProductAccess.Available || selected == null)
             return false;
         _locationRow.Visible = true;
         var installed = InstalledFor(_current.Id, selected);
@@ -388,7 +388,7 @@ public partial class Main : Control
             : "Move " + _current.Name + " to another folder or drive.";
         _uninstallButton.Visible = installed != null;
         _uninstallButton.Disabled = busy;
-        _uninstallButton.TooltipText = $"Remove {_current.Name} {selected.Series} from this computer.";
+        _uninstallButton.TooltipText = $"Remove {_current.Name} {installed?.Series} from this computer.";
         _locationButton.TooltipText = installed != null ? "Open the install folder."
             : pending != null ? "A download is paused in this location. Finish it to install here."
             : locked ? "Other versions of " + _current.Name + " are installed here, so this one installs beside them."

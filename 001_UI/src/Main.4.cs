@@ -140,7 +140,7 @@ public partial class Main : Control
             return;
         }
         // A press before the agreement is accepted offers the agreement.
-        if (_moveCancel is null && _current?.Access is ProductAccess.Terms)
+        if (_moveCancel is null && _current?.Access is ProductAccess.TermsRequired)
         { OfferAgreement(_current.Id, asked: true); return; }
         // Nothing else may start while a move runs.
         if (_moveCancel is not null || _current is not { } product || SelectedOffer is not { } offer
@@ -503,9 +503,9 @@ public partial class Main : Control
     {
         ProductAccess.Available => "Available",
         ProductAccess.Locked => product.RequiredTier is { } tier ? "Requires " + tier : "Locked",
-        ProductAccess.SessionExpired => "Sign in again to check membership",
+        ProductAccess.RecheckRequired => "Sign in again to check membership",
         ProductAccess.Unverified => "Membership could not be checked",
-        ProductAccess.Terms => "Accept the Calrotro Access Agreement to download",
+        ProductAccess.TermsRequired => "Accept the Calrotro Access Agreement to download",
         _ => product.RequiredTier is { } required ? "Requires " + required : "Sign in to check access",
     };
 
@@ -524,7 +524,7 @@ public partial class Main : Control
         _signIn.Text = status.SignedIn ? "Sign out" : "Sign in";
         // A catalog served from cache while signed out means the service was not reached, so
         // sign-in is disabled.
-        bool cachedOnly = _catalog?.Source == CatalogSource.Cache && !status.SignedIn;
+        bool cachedOnly = _catalog?.Source == CatalogSource.Cached && !status.SignedIn;
         _signIn.Disabled = !status.Configured || cachedOnly;
         _signIn.TooltipText = !status.Configured || cachedOnly ? "Calrotro Access is unavailable."
             : status.SignedIn ? "Sign out on this computer." : "Sign in with Patreon in your browser.";
@@ -605,7 +605,7 @@ public partial class Main : Control
 
     /// <summary>Checks for a newer launcher and, if there is one, downloads and
     /// unpacks it beside the install. Null when there is nothing to apply.</summary>
-    private async Task<(LauncherUpdate Update, string Folder)?> PrepareLauncherUpdate(string installRoot)
+    private async Task<(LauncherUpdate Update, string Root)?> PrepareLauncherUpdate(string installRoot)
     {
         if (_service is not CalrotroAccessService service || _downloads is null) return null;
         // Runs before every check, whether or not an update is found.
@@ -671,7 +671,7 @@ public partial class Main : Control
         AddChild(_gate);
     }
 
-    private void ShowGate(string text, double? percent)
+    private void ShowGate(string text, double? percent = null)
     {
         _gate.Visible = true;
         _gateText.Text = text;

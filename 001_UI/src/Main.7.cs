@@ -7,10 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using ObmeLio.Core;
+using Environment = System.Environment;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class Main : Control
 {
-    private async Task LoadConfigurationAsync(CalrotroAccessService service)
+    private async Task CreateInstaller(CalrotroAccessService service)
     {
         var trust = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEgFiakf4jAmU6lO+blVnjmrmiYwSe\nUQ/CxzZtamzdRaqsLYxZCdNg1Eb1Bxf3Wc+uglVDpnpxdSsfYWGR9MHOfg==\n-----END PUBLIC KEY-----";
         if (_localTest)
@@ -82,7 +84,7 @@ public partial class Main : Control
         };
     }
 
-    private async void RefreshCatalog()
+    private async void Refresh()
     {
         if (!_service.Status.Configured)
         {
@@ -100,7 +102,7 @@ public partial class Main : Control
         {
             UpdateLauncher();
             await LoadCatalog();
-            if (_catalog?.Source == CatalogSource.Server)
+            if (_catalog?.Source == CatalogSource.Online)
             {
                 Status = "Up to date";
             }

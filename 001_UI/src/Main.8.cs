@@ -11,7 +11,7 @@ public partial class Main : Control
     /// Startup order: apply a staged update, resolve the service, build the UI, run the self-update
     /// gate, load the catalogue, then handle at most one self-test or capture switch.
     /// </summary>
-    async void ResolveTheme()
+    async System.Threading.Tasks.Task Start()
     {
         // An --apply-update= run only applies the staged update and returns before any UI is
         // built.
@@ -40,8 +40,8 @@ public partial class Main : Control
         if (_localTest && (OS.GetCmdlineUserArgs().Contains("--smoke-install")
             || OS.GetCmdlineUserArgs().Contains("--signed-in")))
             _devSession = await DevSession(resolved);
-        // Only a CalrotroAccessService gets an installer, so a local test never has one.
-        _service = _localTest ? new UnconfiguredAccessService() : CreateService(resolved);
+        // Only a CalrotroAccessService gets an installer; the offline local test (no service resolved) has none.
+        _service = resolved is null && _localTest ? new UnconfiguredAccessService() : CreateService(resolved);
         if (_service is CalrotroAccessService service) await CreateInstaller(service);
         // The UI must exist before UpdateBeforeUse, which drives the gate controls.
         Build();
@@ -66,9 +66,9 @@ public partial class Main : Control
         {
             string expected = string.Join(",", _catalog?.Products.Select(p => p.Id) ?? Array.Empty<string>());
             bool expectedData = _localTest
-                && _catalog?.Source == CatalogSource.Service
+                && _catalog?.Source == CatalogSource.Online
                 && expected is "culture,sample-pack"
-                && _catalog.Products.All(p => p.Access is ProductAccess.Purchase && p.Cover is not null)
+                && _catalog.Products.All(p => p.Access is ProductAccess.SignInRequired && p.Cover is not null)
                 && !_signIn.Disabled;
 
             // Generation must advance by exactly one and the snapshot object must change, proving
@@ -81,7 +81,7 @@ public partial class Main : Control
                 await ToSignal(GetTree().CreateTimer(0.05), SceneTreeTimer.SignalName.Timeout);
             bool checkedForUpdates = _catalogGeneration == refreshGeneration + 1
                 && !ReferenceEquals(_catalog, beforeRefresh)
-                && _catalog?.Source == CatalogSource.Service
+                && _catalog?.Source == CatalogSource.Online
                 && Status == "Up to date";
             if (!checkedForUpdates) expected += " check-for-updates-did-not-fetch";
 
@@ -107,8 +107,8 @@ public partial class Main : Control
             ProductAccess? after = _catalog?.Products.FirstOrDefault(p => p.Id == "culture")?.Access;
             DateTime? written = AccessStore.WrittenAt(_passPath);
             bool wroteNow = written is not null && written.Value >= accepted;
-            bool result = before == ProductAccess.License && dialogShown && ok
-                && after == ProductAccess.Agreed && wroteNow;
+            bool result = before == ProductAccess.TermsRequired && dialogShown && ok
+                && after == ProductAccess.Available && wroteNow;
             GD.Print(result ? "OBMELIO_AGREEMENT_OK"
                 : $"OBMELIO_AGREEMENT_FAILED before={before} shown={dialogShown} accepted={ok} after={after} pass={wroteNow}");
             GetTree().Quit(result ? 0 : 1);

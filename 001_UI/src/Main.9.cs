@@ -1,12 +1,5 @@
 using System;
 using Godot;
-using ObmeLio.Config;
-using ObmeLio.Game;
-using ObmeLio.Installs;
-using ObmeLio.Loaders;
-using ObmeLio.Java;
-using ObmeLio.Minecraft;
-using ObmeLio.Versions;
 using ObmeLio.UI;
 
 public partial class Main : Control

@@ -10,6 +10,7 @@ using System;
 using System.Text.Json;
 using Godot;
 using Console = System.Console;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class Main : Control
 {
@@ -94,9 +95,8 @@ public partial class Main : Control
         window.Position = usable.Position + (usable.Size - window.Size) / 2;
     }
 
-    private readonly CancellationTokenSource _lifetime = new();
     private string _gateLink;
-    private string _selfUpdateRoot, _passPath;
+    private string _selfUpdateRoot;
     private bool _launcherChecking;
     private string _updateLink;
     private int _backdropGeneration;

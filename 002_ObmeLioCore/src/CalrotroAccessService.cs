@@ -561,8 +561,9 @@ public sealed partial class CalrotroAccessService : IAccessService
           Media(item, "background"),
           // An access the launcher does not know is Unavailable.
           !signedIn ? ProductAccess.SignInRequired
-            : Enum.TryParse<ProductAccess>(Optional(item, "access")?.Replace("_", ""), true, out var access)
-              && Enum.IsDefined(access) ? access : ProductAccess.Unavailable,
+            : Enum.GetValues<ProductAccess>().Where(access => string.Equals(access.ToString(),
+                Optional(item, "access")?.Replace("_", ""), StringComparison.OrdinalIgnoreCase))
+              .DefaultIfEmpty(ProductAccess.Unavailable).First(),
           Optional(item, "required_tier") is { Length: > 0 and <= 60 } tier ? tier : null,
           ReleaseOffers(item, "releases", 64),
           item.TryGetProperty("versions", out var versions) && versions.ValueKind == JsonValueKind.Array

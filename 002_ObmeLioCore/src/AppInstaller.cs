@@ -146,7 +146,7 @@ public sealed class ReleaseInstaller(HttpClient downloads, Uri serviceBase, stri
         var token = grant.Token;
         async Task Renew(CancellationToken ct) => token = (await renew(ct)).Token;
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel);
-        using var gate = new AdaptiveGate(FixedConnections, FixedConnections is null ? Path.Combine(root, "transfer-tuning.json") : null);
+        using var gate = new AdaptiveGate(FixedConnections, Path.Combine(root, "transfer-tuning.json"));
         void Report(long done, int files, bool verifying)
         {
             progress?.Report(new InstallProgress(done, total, files, changed.Count, gate.Limit, verifying));

@@ -42,7 +42,14 @@ public sealed class OwnerOnlySessionStore(string path) : ISessionStore
         catch { Clear(); return null; }
     }
 
-    public void Save(StoredSession session)
+    public void Save(StoredSession session) =>
+        WriteOwnerOnly(path, JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
+        {
+            ["token"] = session.Token,
+            ["expires_at"] = session.ExpiresAt
+        }));
+
+    internal static void WriteOwnerOnly(string path, byte[] data)
     {
         var directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
         Directory.CreateDirectory(directory, OwnerFolder);
@@ -61,11 +68,7 @@ public sealed class OwnerOnlySessionStore(string path) : ISessionStore
             Access = FileAccess.Write,
             UnixCreateMode = OwnerFile
         }))
-            destination.Write(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
-            {
-                ["token"] = session.Token,
-                ["expires_at"] = session.ExpiresAt
-            }));
+            destination.Write(data);
         // The old session is replaced only after the new file has been fully written.
         File.Move(temporary, path, overwrite: true);
     }

@@ -389,7 +389,7 @@ public partial class Main : Control
             {
                 WorkingDirectory = Path.GetDirectoryName(path),
                 UseShellExecute = false
-            });
+            })?.Dispose();
             Status = product.Name + " launched";
         }
         catch (Exception) { Status = "Could not launch. Try repairing by reinstalling"; }

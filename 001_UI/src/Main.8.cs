@@ -61,6 +61,7 @@ public partial class Main : Control
             }
             GD.Print("OBMELIO_SMOKE_OK");
             GetTree().Quit(0);
+            return;
         }
         if (OS.GetCmdlineUserArgs().Contains("--smoke-online"))
         {

@@ -127,7 +127,11 @@ public sealed class ChunkedDownloader
                         progress?.Invoke(done, false);
                         continue;
                     }
-                    File.Delete(full);
+                    // An older version that is also a local source stays until the new file lands.
+                    if (!local.Any(l => Path.GetFullPath(l.Path) == full))
+                    {
+                        File.Delete(full);
+                    }
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(full)!);
                 Output output = Open(target.File, full);
@@ -360,8 +364,8 @@ public sealed class ChunkedDownloader
                         throw new InvalidDataException("Download integrity check failed.");
                     }
                     // This throws if the target appeared in the meantime. An existing mismatching
-                    // target was deleted earlier for this reason.
-                    File.Move(output.Partial, output.Target, overwrite: false);
+                    // target was deleted earlier for this reason, unless it was kept as a local source.
+                    File.Move(output.Partial, output.Target, overwrite: local.Any(l => Path.GetFullPath(l.Path) == output.Target));
                     File.Delete(output.Partial + ".chunks");
                     File.Delete(output.Partial + ".identity");
                 });

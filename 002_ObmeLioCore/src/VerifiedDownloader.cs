@@ -129,8 +129,10 @@ public sealed class VerifiedDownloader
                         length != spec.Bytes - offset)
                         throw new InvalidDataException("Unexpected download length.");
                     await using var input = await response.Content.ReadAsStreamAsync(stall.Token);
+                    // Starting from zero overwrites what an attempt that restarted and then
+                    // failed left behind.
                     await using var output = new FileStream(partial,
-                        restart ? FileMode.Create : FileMode.Append,
+                        offset == 0 ? FileMode.Create : FileMode.Append,
                         FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous);
                     var reported = DateTime.UtcNow;
                     while (await input.ReadAsync(buffer, stall.Token) is var read && read > 0)

@@ -232,6 +232,27 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal([target], Directory.GetFiles(_scratch));   // no partial or identity left by either
     }
 
+    // A body that breaks before any of it can be read.
+    sealed class Broken : HttpContent
+    {
+        protected override Task SerializeToStreamAsync(Stream s, TransportContext? c) => throw new HttpIOException(HttpRequestError.ResponseEnded);
+        protected override bool TryComputeLength(out long length) => (length = 0) > 0;
+    }
+
+    [Fact]
+    public async Task VerifiedRestartAfterABrokenFullAnswerStartsClean()
+    {
+        var data = RandomNumberGenerator.GetBytes(5000);
+        var target = Path.Combine(_scratch, "file.bin");
+        File.WriteAllBytes(target + ".partial", data[..2000]);
+        File.WriteAllText(target + ".partial.identity", $"5000:{Sha(data)}");
+        // The resume is answered in full (200) and breaks; the retry must not append to the old bytes.
+        var answers = new Queue<HttpResponseMessage>([new(HttpStatusCode.OK) { Content = new Broken() }, Whole(data)]);
+        var http = new HttpClient(new Fake(_ => answers.Dequeue()));
+        await new VerifiedDownloader(http) { RetryDelay = _ => TimeSpan.Zero }.DownloadAsync(new DownloadSpec(Url, data.Length, Sha(data)), target);
+        Assert.Equal(data, File.ReadAllBytes(target));
+    }
+
     [Fact]
     public async Task SegmentedRefusesAnswerForAnotherRange()
     {
@@ -258,6 +279,30 @@ public sealed class InstallerTests : IDisposable
             () => new("Bearer", "grant"), _ => Task.CompletedTask, null, default));
         Assert.False(File.Exists(target));
         Assert.InRange(ChunkedDownloader.Downloaded(target), -1, 0);
+    }
+
+    [Fact]
+    public async Task ChunkedUpdateInPlaceReusesTheOldFile()
+    {
+        byte[] a = RandomNumberGenerator.GetBytes(1000), b = RandomNumberGenerator.GetBytes(1000), c = RandomNumberGenerator.GetBytes(1000);
+        byte[] data = [.. a, .. c];
+        MapFile Version(byte[] second) => new("data.bin", 2000, Sha([.. a, .. second]),
+            [new(ChunkHash.Of(a), 1000, new(0, 0, 1000, false)), new(ChunkHash.Of(second), 1000, new(0, 1000, 1000, false))]);
+        var map = new ChunkMap(["packs/" + Sha(data)], [Version(c)]);
+        var target = Path.Combine(_scratch, "data.bin");
+        File.WriteAllBytes(target, [.. a, .. b]);   // the old version, in place and given as a local source
+        var asked = new List<string>();
+        var http = new HttpClient(new Fake(r =>
+        {
+            var range = System.Text.Json.JsonDocument.Parse(r.Content!.ReadAsStringAsync().Result).RootElement.GetProperty("ranges")[0];
+            asked.Add($"{range[1]}-{range[2]}");
+            return Whole(data[range[1].GetInt32()..(range[2].GetInt32() + 1)]);
+        }));
+        using var gate = new AdaptiveGate(2, null);
+        await new ChunkedDownloader(http, gate, new Uri(Url, "/")).DownloadAsync(map, [new(map.Files[0], target)], [new(Version(b), target)],
+            () => new("Bearer", "grant"), _ => Task.CompletedTask, null, default);
+        Assert.Equal(["1000-1999"], asked);
+        Assert.Equal(data, File.ReadAllBytes(target));
     }
 
     [Fact]

@@ -105,6 +105,7 @@ public sealed class ChunkedDownloader
             // and local reads call this in parallel.
             progress?.Invoke(Interlocked.Add(ref done, (long)w.Chunk.Length * w.Targets.Count), false);
         }
+        bool LocalSource(string full) => local.Any(l => Path.GetFullPath(l.Path) == full);
 
         try
         {
@@ -128,7 +129,7 @@ public sealed class ChunkedDownloader
                         continue;
                     }
                     // An older version that is also a local source stays until the new file lands.
-                    if (!local.Any(l => Path.GetFullPath(l.Path) == full))
+                    if (!LocalSource(full))
                     {
                         File.Delete(full);
                     }
@@ -365,7 +366,7 @@ public sealed class ChunkedDownloader
                     }
                     // This throws if the target appeared in the meantime. An existing mismatching
                     // target was deleted earlier for this reason, unless it was kept as a local source.
-                    File.Move(output.Partial, output.Target, overwrite: local.Any(l => Path.GetFullPath(l.Path) == output.Target));
+                    File.Move(output.Partial, output.Target, overwrite: LocalSource(output.Target));
                     File.Delete(output.Partial + ".chunks");
                     File.Delete(output.Partial + ".identity");
                 });
